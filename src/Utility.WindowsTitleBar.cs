@@ -746,8 +746,12 @@ namespace Fenvotor.Native
                 if (this.Handle == IntPtr.Zero)
                 {
                     CreateParams parameters = new CreateParams();
+                    // Mono's WinForms throws on a null caption, so the window gets an empty one.
+                    parameters.Caption = string.Empty;
                     parameters.Parent = this.owner.Handle;
-                    parameters.Style = WS_CHILD | WS_VISIBLE | WS_CLIPSIBLINGS;
+                    // WS_VISIBLE is left out because Mono cannot map a window that belongs to no
+                    // control; the SetWindowPos with SWP_SHOWWINDOW below shows it instead.
+                    parameters.Style = WS_CHILD | WS_CLIPSIBLINGS;
                     parameters.X = x;
                     parameters.Y = y;
                     parameters.Width = width;
@@ -763,7 +767,10 @@ namespace Fenvotor.Native
             {
                 if (this.Handle != IntPtr.Zero)
                 {
-                    this.DestroyHandle();
+                    // This runs only when the form's window is destroyed, which takes its child
+                    // windows with it, so the handle is released; Mono cannot destroy a window
+                    // that belongs to no control.
+                    this.ReleaseHandle();
                 }
             }
 
