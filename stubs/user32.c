@@ -188,9 +188,8 @@ int SetWindowLong(Window window, int index, int value)
 }
 
 /* A top-level frame sits on the root, or carries WM_STATE once a window manager took it. */
-static int is_top_level(Display *display, Window frame)
+static int is_top_level(Display *display, Window frame, Window frame_parent)
 {
-    Window frame_parent = parent_of(display, frame);
     Atom type;
     int format;
     unsigned long count, after;
@@ -214,12 +213,15 @@ int SetWindowPos(Window window, Window insert_after, int x, int y, int width, in
      * that belongs to no control. A child window that is moved or sized while it still sits
      * in a frame that Mono never mapped is therefore moved out into the frame's parent, so that
      * the handle is one X window, as an HWND is. */
-    Window frame = parent_of(display, window);
-    XWindowAttributes attributes;
-    if ((flags & (SWP_NOMOVE | SWP_NOSIZE)) != (SWP_NOMOVE | SWP_NOSIZE) && frame != None &&
-        XGetWindowAttributes(display, frame, &attributes) && attributes.map_state == IsUnmapped &&
-        !is_top_level(display, frame)) {
-        XReparentWindow(display, window, parent_of(display, frame), x, y);
+    if ((flags & (SWP_NOMOVE | SWP_NOSIZE)) != (SWP_NOMOVE | SWP_NOSIZE)) {
+        Window frame = parent_of(display, window);
+        XWindowAttributes attributes;
+        if (frame != None && XGetWindowAttributes(display, frame, &attributes) && attributes.map_state == IsUnmapped) {
+            Window frame_parent = parent_of(display, frame);
+            if (!is_top_level(display, frame, frame_parent)) {
+                XReparentWindow(display, window, frame_parent, x, y);
+            }
+        }
     }
 
     if (!(flags & SWP_NOMOVE) && !(flags & SWP_NOSIZE)) {
