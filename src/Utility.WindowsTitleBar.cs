@@ -178,9 +178,9 @@ namespace Fenvotor.Native
             };
 
             this.Rehook();
-            if (form.IsHandleCreated)
+            if (this.form.IsHandleCreated)
             {
-                hoverTimer.Start();
+                this.hoverTimer.Start();
             }
         }
 
