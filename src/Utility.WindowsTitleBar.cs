@@ -362,10 +362,9 @@ namespace Fenvotor.Native
             // no contrasting outline shows.
             int captionColour = ColourRef(this.darkTheme ? Color.FromArgb(8, 15, 29) : Color.FromArgb(20, 27, 77));
             int textColour = ColourRef(Color.White);
-            int borderColour = captionColour;
             DwmSetWindowAttribute(this.form.Handle, DWMWA_CAPTION_COLOR, ref captionColour, 4);
             DwmSetWindowAttribute(this.form.Handle, DWMWA_TEXT_COLOR, ref textColour, 4);
-            DwmSetWindowAttribute(this.form.Handle, DWMWA_BORDER_COLOR, ref borderColour, 4);
+            DwmSetWindowAttribute(this.form.Handle, DWMWA_BORDER_COLOR, ref captionColour, 4);
         }
 
         private void ApplyResizeGutter()
@@ -926,8 +925,7 @@ namespace Fenvotor.Native
 
                 if (m.Msg == WM_NCLBUTTONDOWN)
                 {
-                    IntPtr wParam = m.WParam;
-                    if (wParam.ToInt32() == this.hitCode)
+                    if (m.WParam.ToInt32() == this.hitCode)
                     {
                         // Capture keeps the release coming to this window even if the pointer
                         // moves away; the release then reaches it as WM_LBUTTONUP with client
