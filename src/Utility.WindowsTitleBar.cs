@@ -505,11 +505,11 @@ namespace Fenvotor.Native
                 // so the client rectangle is pulled in by that amount to keep content on screen.
                 if (IsZoomed(this.form.Handle))
                 {
-                    int b = this.ResizeBorder();
-                    parameters.Target.Top += b;
-                    parameters.Target.Left += b;
-                    parameters.Target.Right -= b;
-                    parameters.Target.Bottom -= b;
+                    int border = this.ResizeBorder();
+                    parameters.Target.Top += border;
+                    parameters.Target.Left += border;
+                    parameters.Target.Right -= border;
+                    parameters.Target.Bottom -= border;
                 }
 
                 // The edited rectangle must be written back to the memory at lParam, because the
